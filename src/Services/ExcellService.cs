@@ -42,7 +42,10 @@ namespace Elvavex.OpenXml.Services
                     obj.Sheets = obj.WorkbookPart.Workbook?.Sheets;
 
                     if (string.IsNullOrEmpty(selectedSheetName))
+                    {
                         obj.SelectedSheet = obj.Sheets?.GetFirstChild<Sheet>();
+                        checkStylesheet(obj);
+                    }
                     else
                         this.SelectSheet(obj, selectedSheetName);
                 }
@@ -55,10 +58,10 @@ namespace Elvavex.OpenXml.Services
 
         public Sheet CreateSheet(ExcellObject obj, string sheetName, bool selectSheet)
 		{
-            // Every call adds a new part and makes it the current worksheet part, even when
-            // selectSheet is false.
-            obj.WorksheetPart = obj.WorkbookPart.AddNewPart<WorksheetPart>();
-            obj.WorksheetPart.Worksheet = new Worksheet(new SheetData());
+            // Every call adds a new part; it becomes the current worksheet part only when
+            // selectSheet is true.
+            WorksheetPart worksheetPart = obj.WorkbookPart.AddNewPart<WorksheetPart>();
+            worksheetPart.Worksheet = new Worksheet(new SheetData());
 
             if (obj.Sheets == null)
             {
@@ -68,7 +71,7 @@ namespace Elvavex.OpenXml.Services
             // sheets the new SheetId is 3.
             Sheet sheet = new Sheet() 
             {
-                Id = obj.Document.WorkbookPart.GetIdOfPart(obj.WorksheetPart), 
+                Id = obj.Document.WorkbookPart.GetIdOfPart(worksheetPart), 
                 SheetId = Convert.ToUInt32(obj.Sheets.Count() + 1),
                 Name = sheetName 
             };
@@ -78,6 +81,7 @@ namespace Elvavex.OpenXml.Services
 			if (selectSheet)
 			{
                 obj.SelectedSheet = sheet;
+                obj.WorksheetPart = worksheetPart;
             }
 
             checkStylesheet(obj);
@@ -147,15 +151,15 @@ namespace Elvavex.OpenXml.Services
             NumberingFormat numFormat = obj.StyleSheet.Stylesheet.NumberingFormats.Where(it => it is NumberingFormat).Cast<NumberingFormat>().Where(it => it.FormatCode == format).FirstOrDefault();
             if (numFormat == null)
                 {
-                    // The new id is the number of custom formats already present. For example,
-                    // with 2 present the new format gets id 2.
-                    numFormat = new NumberingFormat() { NumberFormatId = Convert.ToUInt32(obj.StyleSheet.Stylesheet.NumberingFormats.Count()), FormatCode = format };
+                    // Ids 0 to 163 are the built-in formats, so the new id is 164 plus the number of
+                    // custom formats already present. For example, with 2 present it gets id 166.
+                    numFormat = new NumberingFormat() { NumberFormatId = Convert.ToUInt32(164 + obj.StyleSheet.Stylesheet.NumberingFormats.Count()), FormatCode = format };
                     obj.StyleSheet.Stylesheet.NumberingFormats.Append(numFormat);
                 }
 
             // When a matching CellFormat is found, its number format is changed in place, so every
-            // cell pointing at it changes too.
-            CellFormat cellStyle = obj.StyleSheet.Stylesheet.CellFormats.Where(it => it is CellFormat).Cast<CellFormat>().Where(it => it.FormatId == cell.StyleIndex).FirstOrDefault();
+            // cell pointing at it changes too. A cell with no StyleIndex gets a CellFormat of its own.
+            CellFormat cellStyle = obj.StyleSheet.Stylesheet.CellFormats.Where(it => it is CellFormat).Cast<CellFormat>().Where(it => cell.StyleIndex != null && it.FormatId == cell.StyleIndex).FirstOrDefault();
             if (cellStyle == null) 
                 {
                     // FormatId is set to the count before appending, which is also the new
@@ -264,7 +268,7 @@ namespace Elvavex.OpenXml.Services
                     // but not the target type, such as 300 read as Byte, makes Convert.ChangeType
                     // throw OverflowException.
                     case TypeCode.UInt64: Int32 oI; oValue = cell.CellValue.TryGetInt(out oI) ? (T)Convert.ChangeType(oI, typeof(T)) : nullValue; break;
-                    case TypeCode.String: oValue = (T)(object)cell.InnerText; break;
+                    case TypeCode.String: oValue = (T)(object)cell.CellValue.Text; break;
                     default:
                         throw new NotImplementedException("Cell value type " + typeof(T).Name + " is not implemented.");
                 }
@@ -321,7 +325,7 @@ namespace Elvavex.OpenXml.Services
                     FillId = fillId.HasValue ? (UInt32Value)fillId.Value : null,
                     FontId = fontId.HasValue ? (UInt32Value)fontId.Value : null,
                     FormatId = formatId.HasValue ? (UInt32Value)formatId.Value : null,
-                    NumberFormatId = null,
+                    NumberFormatId = numberFormatId.HasValue ? (UInt32Value)numberFormatId.Value : null,
                     ApplyNumberFormat = true
                 };
 
