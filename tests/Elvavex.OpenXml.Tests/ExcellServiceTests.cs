@@ -212,7 +212,7 @@ namespace Elvavex.OpenXml.Tests
         {
             ExcellObject obj = service.Create(Path1, "One");
             service.SetValue(obj, "A", 1, "one");
-            Sheet two = service.CreateSheet(obj, "Two", true);
+            service.CreateSheet(obj, "Two", true);
             service.SetValue(obj, "A", 5, "two");
 
             Assert.Equal(5u, obj.GetSheetData().Elements<Row>().Single().RowIndex.Value);
