@@ -44,10 +44,14 @@ namespace Elvavex.OpenXml.Services
                     if (string.IsNullOrEmpty(selectedSheetName))
                     {
                         obj.SelectedSheet = obj.Sheets?.GetFirstChild<Sheet>();
+                        // The first part need not belong to the first sheet, so the part follows the sheet.
+                        if (obj.SelectedSheet != null) obj.WorksheetPart = (WorksheetPart)obj.WorkbookPart.GetPartById(obj.SelectedSheet.Id.Value);
                         checkStylesheet(obj);
                     }
                     else
-                        this.SelectSheet(obj, selectedSheetName);
+                        // An unknown name throws; the document is disposed first so the file is not left open.
+                        try { this.SelectSheet(obj, selectedSheetName); }
+                        catch { obj.Document.Dispose(); throw; }
                 }
             }
 
@@ -157,9 +161,10 @@ namespace Elvavex.OpenXml.Services
                     obj.StyleSheet.Stylesheet.NumberingFormats.Append(numFormat);
                 }
 
-            // When a matching CellFormat is found, its number format is changed in place, so every
-            // cell pointing at it changes too. A cell with no StyleIndex gets a CellFormat of its own.
-            CellFormat cellStyle = obj.StyleSheet.Stylesheet.CellFormats.Where(it => it is CellFormat).Cast<CellFormat>().Where(it => cell.StyleIndex != null && it.FormatId == cell.StyleIndex).FirstOrDefault();
+            // The cell's own CellFormat, at position StyleIndex, has its number format changed in
+            // place, so every cell pointing at it changes too. A cell with no StyleIndex gets a
+            // CellFormat of its own.
+            CellFormat cellStyle = obj.StyleSheet.Stylesheet.CellFormats.Where(it => it is CellFormat).Cast<CellFormat>().Where((it, index) => cell.StyleIndex != null && index == cell.StyleIndex).FirstOrDefault();
             if (cellStyle == null) 
                 {
                     // FormatId is set to the count before appending, which is also the new
@@ -252,7 +257,8 @@ namespace Elvavex.OpenXml.Services
                 switch (Type.GetTypeCode(typeof(T))) 
                 {
                     case TypeCode.Boolean: bool oB; oValue = cell.CellValue.TryGetBoolean(out oB) ? (T)(object)oB : nullValue; break;
-                    case TypeCode.DateTime: DateTime oD; oValue = cell.CellValue.TryGetDateTime(out oD) ? (T)(object)oD : nullValue; break;
+                    // A date is ISO text, as SetValue writes it, or a serial number, as spreadsheet programs save it.
+                    case TypeCode.DateTime: DateTime oD; double oSerial; oValue = cell.CellValue.TryGetDateTime(out oD) ? (T)(object)oD : cell.CellValue.TryGetDouble(out oSerial) ? (T)(object)DateTime.FromOADate(oSerial) : nullValue; break;
                     case TypeCode.Decimal: Decimal oDe; oValue = cell.CellValue.TryGetDecimal(out oDe) ? (T)(object)oDe : nullValue; break;
                     case TypeCode.Single:
                     case TypeCode.Double: double oDo; oValue = cell.CellValue.TryGetDouble(out oDo) ? (T)Convert.ChangeType(oDo, typeof(T)) : nullValue; break;
@@ -414,7 +420,7 @@ namespace Elvavex.OpenXml.Services
 
             // If the worksheet does not contain a row with the specified row index, insert one.
             Row oRow;
-            // New rows are appended at the end of SheetData, whatever their index.
+            // A new row goes before the first row with a higher index, so rows stay in order.
             if (oSheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).Count() != 0)
             {
                 oRow = oSheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First();
@@ -424,7 +430,7 @@ namespace Elvavex.OpenXml.Services
                 if (create)
                 {
                     oRow = new Row() { RowIndex = rowIndex };
-                    oSheetData.Append(oRow);
+                    oSheetData.InsertBefore(oRow, oSheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex > rowIndex));
                 }
                 else return null;
             }
@@ -443,13 +449,13 @@ namespace Elvavex.OpenXml.Services
                 Cell oNext = null;
                 foreach (Cell cell in oRow.Elements<Cell>())
                 {
-					// Only references of the same length are compared, because a plain string
-					// comparison would put "AA7" before "B7". With equal lengths, ordering by text
+					// In one row a longer reference is a later column, as a plain string comparison
+					// would put "AA7" before "B7". With equal lengths, ordering by text
 					// matches column order. If no later cell is found, oNext stays null and the
 					// new cell goes at the end of the row.
-					if (cell.CellReference.Value.Length == cellReference.Length)
+					if (cell.CellReference.Value.Length >= cellReference.Length)
 					{
-						if (string.Compare(cell.CellReference.Value, cellReference, true) > 0)
+						if (cell.CellReference.Value.Length > cellReference.Length || string.Compare(cell.CellReference.Value, cellReference, true) > 0)
 						{
 							oNext = cell;
 							break;
@@ -495,8 +501,8 @@ namespace Elvavex.OpenXml.Services
 
         public void Save(ExcellObject obj, bool closeDocument = true)
 		{
-			obj.WorkbookPart.Workbook.Save();
-			// By default saving also disposes the document.
+			// Saves every part, worksheets and styles too. By default saving also disposes the document.
+			obj.Document.Save();
 			if (closeDocument) Close(obj);
         }
 

@@ -19,7 +19,8 @@ namespace Elvavex.OpenXml.Tests
 
         /// <summary>
         /// Writes a workbook as another spreadsheet program saves it: shared strings, one of them
-        /// in runs, a formula with its stored value, and no styles part.
+        /// in runs, a formula with its stored value, a date as a serial number, no styles part, and
+        /// a first worksheet part that belongs to the second sheet.
         /// </summary>
         void WriteForeignWorkbook()
         {
@@ -30,12 +31,16 @@ namespace Elvavex.OpenXml.Tests
                 workbookPart.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(
                     new SharedStringItem(new Text("Name")),
                     new SharedStringItem(new Run(new Text("Pe")), new Run(new Text("ar"))));
+                WorksheetPart notesPart = workbookPart.AddNewPart<WorksheetPart>();
+                notesPart.Worksheet = new Worksheet(new SheetData());
                 WorksheetPart worksheetPart = workbookPart.AddNewPart<WorksheetPart>();
                 worksheetPart.Worksheet = new Worksheet(new SheetData(
                     new Row(SharedString("A1", 0), new Cell(new CellValue("42")) { CellReference = "B1" }, new Cell(new CellFormula("B1*2"), new CellValue("84")) { CellReference = "F1" }) { RowIndex = 1 },
                     new Row(SharedString("A2", 1), new Cell(new CellValue("3.5")) { CellReference = "B2" }) { RowIndex = 2 },
-                    new Row(new Cell(new CellValue("1")) { CellReference = "A3", DataType = CellValues.Boolean }) { RowIndex = 3 }));
-                workbookPart.Workbook.AppendChild(new Sheets(new Sheet() { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "prices" }));
+                    new Row(new Cell(new CellValue("1")) { CellReference = "A3", DataType = CellValues.Boolean }, new Cell(new CellValue("45000")) { CellReference = "B3" }) { RowIndex = 3 }));
+                workbookPart.Workbook.AppendChild(new Sheets(
+                    new Sheet() { Id = workbookPart.GetIdOfPart(worksheetPart), SheetId = 1, Name = "prices" },
+                    new Sheet() { Id = workbookPart.GetIdOfPart(notesPart), SheetId = 2, Name = "notes" }));
             }
         }
 
@@ -141,6 +146,7 @@ namespace Elvavex.OpenXml.Tests
             Assert.Equal(42L, service.GetValue<long>(obj, "B", 1));
             Assert.Equal(3.5, service.GetValue<double>(obj, "B", 2));
             Assert.True(service.GetValue<bool>(obj, "A", 3));
+            Assert.Equal(new DateTime(2023, 3, 15), service.GetValue<DateTime>(obj, "B", 3));
             Assert.Equal("84", service.GetValue<string>(obj, "F", 1));
             Assert.Equal(84, service.GetValue<int>(obj, "F", 1));
             service.Close(obj);
@@ -152,6 +158,7 @@ namespace Elvavex.OpenXml.Tests
             ExcellObject obj = service.Create(Path1, "Data");
             service.SetValue(obj, "A", 1, 2.5m);
             service.SetValue(obj, "B", 1, 7);
+            uint styled = service.CellStyle(obj, formatId: 1);
             Cell a1 = CellAt(obj, "A1"), b1 = CellAt(obj, "B1"), d1 = CellAt(obj, "D1");
             service.SetFormat(obj, a1, "0.000");
             service.SetFormat(obj, b1, "0.0%");
@@ -159,7 +166,7 @@ namespace Elvavex.OpenXml.Tests
 
             Assert.Equal(new uint[] { 164, 165 }, obj.StyleSheet.Stylesheet.NumberingFormats.Elements<NumberingFormat>().Select(it => it.NumberFormatId.Value));
             Assert.Equal(new uint[] { 164, 165, 165 }, new[] { a1, b1, d1 }.Select(it => FormatOf(obj, it).NumberFormatId.Value));
-            Assert.Null(obj.StyleSheet.Stylesheet.CellFormats.Elements<CellFormat>().First().NumberFormatId);
+            Assert.All(new[] { 0, (int)styled }, it => Assert.Null(obj.StyleSheet.Stylesheet.CellFormats.Elements<CellFormat>().ElementAt(it).NumberFormatId));
             service.Close(obj);
         }
 
@@ -221,12 +228,14 @@ namespace Elvavex.OpenXml.Tests
         }
 
         [Fact]
-        public void NewCellsKeepColumnOrderInTheirRow()
+        public void NewRowsAndCellsKeepTheirOrder()
         {
             ExcellObject obj = service.Create(Path1, "Data");
-            foreach (string column in new[] { "B", "D", "AA", "C" }) service.SetValue(obj, column, 7, column);
+            foreach (string column in new[] { "AA", "D", "B", "C" }) service.SetValue(obj, column, 7, column);
+            service.SetValue(obj, "A", 3, "three");
 
-            Assert.Equal(new[] { "B7", "C7", "D7", "AA7" }, obj.GetSheetData().Elements<Row>().Single().Elements<Cell>().Select(it => it.CellReference.Value));
+            Assert.Equal(new uint[] { 3, 7 }, obj.GetSheetData().Elements<Row>().Select(it => it.RowIndex.Value));
+            Assert.Equal(new[] { "B7", "C7", "D7", "AA7" }, obj.GetSheetData().Elements<Row>().Last().Elements<Cell>().Select(it => it.CellReference.Value));
             service.Close(obj);
         }
 
