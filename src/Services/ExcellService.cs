@@ -298,7 +298,7 @@ namespace Elvavex.OpenXml.Services
             string key = $"FONT:{fontName}_{size ?? 0}_{bold.ToString().ToLower()}";
             if (!obj._styles.ContainsKey(key))
             {
-                DocumentFormat.OpenXml.Spreadsheet.Font font = new DocumentFormat.OpenXml.Spreadsheet.Font()
+                Font font = new Font()
                 {
                     Bold = bold ? new Bold() : null,
                     FontName = !string.IsNullOrEmpty(fontName) ? new FontName() { Val = fontName } : null,
@@ -313,7 +313,7 @@ namespace Elvavex.OpenXml.Services
                 obj._styles[key] = index;
                 return index;
             }
-            else return (uint)obj._styles[key];
+            else return obj._styles[key];
         }
 
         /// <summary>
@@ -341,7 +341,7 @@ namespace Elvavex.OpenXml.Services
                 obj._styles[key] = index;
                 return index;
             }
-            else return (uint)obj._styles[key];
+            else return obj._styles[key];
         }
         
         /// <summary>
@@ -379,7 +379,7 @@ namespace Elvavex.OpenXml.Services
                     if (dataType == CellValues.Number)
                         cellFormat.NumberFormatId = 4;
                 }
-                else cellFormat.NumberFormatId = (uint)numberFormatId;
+                else cellFormat.NumberFormatId = numberFormatId;
 
                 // The index is recorded before appending, so it equals the new format's position.
                 obj._styles[key] = Convert.ToUInt32(obj.StyleSheet.Stylesheet.CellFormats.Count());
